@@ -7,6 +7,9 @@ namespace Helper
 {
     class Program
     {
+        // DB_SERVER points both connection strings at a server.
+        static readonly string Server = Environment.GetEnvironmentVariable("DB_SERVER") ?? "dbserver.example\\MSSQLSERVER2017";
+
         static void Main(string[] args)
         {
             CleanMigration();
@@ -17,7 +20,7 @@ namespace Helper
             var DBName = "BusinessERP";
             var migrationFilesPath = @"E:\gitClone\BusinessERP\BusinessERP\Migrations";
 
-            var connectionString = "Server=dbserver.example\\MSSQLSERVER2017;Database=" + DBName + ";User ID=sa;Password=<DB_PASSWORD>;MultipleActiveResultSets=true";
+            var connectionString = "Server=" + Server + ";Database=" + DBName + ";User ID=sa;Password=<DB_PASSWORD>;MultipleActiveResultSets=true";
 
             // Only top-level files are deleted; subfolders stay. A missing folder throws before
             // any database work.
@@ -61,7 +64,7 @@ namespace Helper
 
         static bool CheckDatabase(string databaseName)
         {
-            string connectionString = "Server=dbserver.example\\MSSQLSERVER2017;Integrated Security=SSPI;database=master";
+            string connectionString = "Server=" + Server + ";Integrated Security=SSPI;database=master";
 
             // Passing the name as a parameter keeps it out of the SQL text.
             string query = "if Exists(select 1 from master.dbo.sysdatabases where name=@db) " +
